@@ -13,6 +13,7 @@ using Cysano.Events;
 using Cysano.Infrastructure;
 using Cysano.NCube.Diagnostics;
 using Cysano.NCube.Events;
+using Cysano.NCube.Middleware;
 using Cysano.VirtualFileSystem;
 using System;
 using System.IO.Compression;
@@ -145,7 +146,8 @@ public  class DHStartup: ICysanoStartup
 
     public void ConfigureMiddleware(IApplicationBuilder application)
     {
-       
+        // The middleware checks EnableRequestActivityTracking itself on each request.
+        application.UseMiddleware<RequestActivityMiddleware>();
     }
 
     public void BeforeRouting(IApplicationBuilder application)

@@ -23,7 +23,7 @@ public abstract class CubeJobBase<TArgument> : CubeJobBase where TArgument : cla
     }
 
     /// <summary>作业逻辑</summary>
-    protected abstract Task<String> OnExecute(TArgument argument);
+    protected abstract Task<String?> OnExecute(TArgument argument);
 }
 
 /// <summary>定时作业特性：名称、Cron 表达式与是否启用</summary>

@@ -16,7 +16,7 @@ var builder = WebApplication.CreateBuilder(args);
 var typeFinder = new AppTypeFinder();
 ObjectContainer.Current.AddSingleton<ITypeFinder>(typeFinder);
 builder.Services.AddSingleton<ITracer>(DefaultTracer.Instance ?? new DefaultTracer());
-var mvc = builder.Services.AddControllers();
+builder.Services.AddControllers();
 builder.Services.AddHealthChecks();
 
 var startups = typeFinder.FindClassesOfType<ICysanoStartup>()
@@ -25,7 +25,6 @@ var startups = typeFinder.FindClassesOfType<ICysanoStartup>()
 var fileSystemOptions = new DHVirtualFileSystemOptions();
 foreach (var startup in startups.OrderBy(e => e.StartupOrder))
 {
-    mvc.AddApplicationPart(startup.GetType().Assembly);
     startup.ConfigureServices(builder.Services, builder.Configuration, builder.Environment);
     startup.ConfigureVirtualFileSystem(fileSystemOptions);
 }

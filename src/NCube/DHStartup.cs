@@ -78,9 +78,9 @@ public  class DHStartup: ICysanoStartup
 
         services.AddResponseCompression(options =>
         {
-            // Compression over HTTPS is off by default; enabling it lets secret-dependent pages be
-            // compressed along with the rest.
-            options.EnableForHttps = true;
+            // Compression over HTTPS stays off, so the length of a compressed page that mixes
+            // secrets with reflected input can't leak those secrets.
+            options.EnableForHttps = false;
 
             // Brotli is added first, so it is preferred over Gzip when the client accepts both.
             options.Providers.Add<BrotliCompressionProvider>();

@@ -6,7 +6,9 @@ using System.Text.Json;
 using Cysano.NCube.Diagnostics;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.ResponseCompression;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using NewLife.Common;
@@ -62,6 +64,8 @@ public class ControllerTests(HostFixture host)
         var response = await host.CreateClient().SendAsync(request);
 
         Assert.Equal(encoding, Assert.Single(response.Content.Headers.ContentEncoding));
+        // Not over HTTPS, where a compressed page's length could leak its secrets.
+        Assert.False(host.Services.GetRequiredService<IOptions<ResponseCompressionOptions>>().Value.EnableForHttps);
     }
 
     [Fact]

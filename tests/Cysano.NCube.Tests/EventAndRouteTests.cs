@@ -21,8 +21,6 @@ public abstract class RecordingConsumer(String name, Int32 sort) : IConsumer<Ins
     }
 }
 
-public class LateConsumer() : RecordingConsumer("late", 2);
-
 public class EarlyConsumer() : RecordingConsumer("early", 1);
 
 public class FailingConsumer() : RecordingConsumer("failing", 0)
@@ -33,6 +31,8 @@ public class FailingConsumer() : RecordingConsumer("failing", 0)
         throw new InvalidOperationException("consumer failed");
     }
 }
+
+public class LateConsumer() : RecordingConsumer("late", 2);
 
 public abstract class RecordingRouteProvider(String name, Int32 priority) : IRouteProvider
 {
@@ -62,7 +62,7 @@ public class EventAndRouteTests(HostFixture host)
 
         RecordingConsumer.Calls.Clear();
         publisher.Publish(new InstallEvent());
-        Assert.Equal(["early", "failing", "late"], RecordingConsumer.Calls.Order());
+        Assert.Equal(["failing", "early", "late"], RecordingConsumer.Calls);
     }
 
     [Fact]

@@ -54,6 +54,20 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
+    public async Task MemoryDiagnostic_reports_every_gc_pause_since_the_last_run()
+    {
+        await Run<MemoryDiagnosticJobService>();
+        var before = GC.GetTotalPauseDuration();
+        while ((GC.GetTotalPauseDuration() - before).TotalMilliseconds < 50) GC.Collect();
+        var paused = (GC.GetTotalPauseDuration() - before).TotalMilliseconds;
+
+        var (_, log) = await Run<MemoryDiagnosticJobService>();
+
+        var reported = Int32.Parse(Regex.Match(log, @"本周期GC暂停:\s+(\d+) ms").Groups[1].Value);
+        Assert.True(reported >= Math.Floor(paused), $"{reported} ms reported, {paused} ms paused");
+    }
+
+    [Fact]
     public void MemoryDiagnostic_enable_switch_saves_request_tracking()
     {
         var job = ActivatorUtilities.CreateInstance<MemoryDiagnosticJobService>(host.Services);

@@ -262,8 +262,10 @@ public sealed class HostResourceTracker
             return new NetworkRates(null, null);
         }
 
-        var receiveDelta = current.ReceivedBytes - previous.Value.ReceivedBytes;
-        var sentDelta = current.SentBytes - previous.Value.SentBytes;
+        // A sum that drops, because an interface went away or failed its statistics, gives no rate
+        // rather than a wrapped-around one.
+        var receiveDelta = current.ReceivedBytes >= previous.Value.ReceivedBytes ? current.ReceivedBytes - previous.Value.ReceivedBytes : (ulong?)null;
+        var sentDelta = current.SentBytes >= previous.Value.SentBytes ? current.SentBytes - previous.Value.SentBytes : (ulong?)null;
         // Counters summed over all counted interfaces, e.g. 5,000,000 bytes over 2.5 s gives
         // 2,000,000 bytes per second.
         return new NetworkRates(receiveDelta / elapsedSeconds, sentDelta / elapsedSeconds);

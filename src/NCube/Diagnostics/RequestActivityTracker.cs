@@ -188,9 +188,8 @@ public sealed class RequestActivityTracker
     }
 
     /// <summary>
-    /// The method and path are set only by the thread that won the compare-exchange, so they
-    /// describe the request that set the stored maximum, though a later winner may briefly write
-    /// them out of order.
+    /// The method and path are set only by the thread that won the compare-exchange, and only while
+    /// its value is still the stored maximum, so they describe the request that set it.
     /// </summary>
     private void UpdateMaxRequest(long elapsedMilliseconds, string method, string path)
     {
@@ -206,8 +205,12 @@ public sealed class RequestActivityTracker
             {
                 lock (_metadataLock)
                 {
-                    _maxRequestMethod = method;
-                    _maxRequestPath = path;
+                    // A larger maximum stored meanwhile keeps its own method and path.
+                    if (Interlocked.Read(ref _maxRequestElapsedMilliseconds) == elapsedMilliseconds)
+                    {
+                        _maxRequestMethod = method;
+                        _maxRequestPath = path;
+                    }
                 }
 
                 return;

@@ -55,10 +55,10 @@ namespace Cysano.NCube.Events
         /// <param name="event">Event object</param>
         public virtual void Publish<TEvent>(TEvent @event)
         {
-            // Unlike PublishAsync, consumers here run in resolution order, not sorted by Sort.
+            // As in PublishAsync, consumers run in ascending Sort order.
             var navigations = ObjectContainer.Provider.GetCysanoServices<IConsumer<TEvent>>().ToList();
 
-            foreach (var navigation in navigations)
+            foreach (var navigation in navigations.OrderBy(e => e.Sort))
             {
                 try
                 {

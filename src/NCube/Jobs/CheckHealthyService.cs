@@ -29,7 +29,7 @@ public class CheckHealthyService : CubeJobBase<CheckHealthyArgument>
         using var span = _tracer?.NewSpan("CheckHealthy", argument);
         try
         {
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
 
             string response = await httpClient.GetStringAsync(Config<DHSetting>.Current.CurDomainUrl.Trim('/') + "/health").ConfigureAwait(false);
             // Any body other than exactly "Healthy" logs nothing, with no error either.

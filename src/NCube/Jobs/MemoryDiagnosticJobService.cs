@@ -118,7 +118,7 @@ namespace Cysano.NCube.Jobs
 
             try
             {
-                var process = Process.GetCurrentProcess();
+                using var process = Process.GetCurrentProcess();
                 var now = DateTime.Now;
                 var runningTime = now - _startTime;
                 var hostSnapshot = _hostResourceTracker.CaptureSnapshot();
@@ -181,13 +181,11 @@ namespace Cysano.NCube.Jobs
                 var totalAllocated = GC.GetTotalAllocatedBytes(false) / 1024 / 1024;
                 var highMemLoadThreshold = gcInfo.HighMemoryLoadThresholdBytes / 1024 / 1024;
                 var memoryLoad = gcInfo.MemoryLoadBytes / 1024 / 1024;
-                var totalPauseDuration = TimeSpan.Zero;
-                foreach (var pauseDuration in gcInfo.PauseDurations)
-                {
-                    totalPauseDuration += pauseDuration;
-                }
+                // GC memory info holds only the last collection's pauses; the process-wide total is
+                // cumulative, so its growth since the stored value is this cycle's pause.
+                var totalPauseDuration = GC.GetTotalPauseDuration();
 
-                // Only the part of the summed pause durations that exceeds the stored value counts
+                // Only the part of the total pause duration that exceeds the stored value counts
                 // as this cycle's pause, and it never goes below 0 ms.
                 var pauseIncreaseMs = Math.Max(0d, (totalPauseDuration - _lastGcPauseTime).TotalMilliseconds);
                 var finalizationPendingCount = gcInfo.FinalizationPendingCount;
@@ -366,7 +364,7 @@ namespace Cysano.NCube.Jobs
 ║   ⚠ 当前数据：仅包含采样线程自身调用栈（功能受限）
 ║
 ║   💡 推荐方案（获取完整 CPU 分析）：
-║      dotnet-trace collect --process-id " + Process.GetCurrentProcess().Id + @" --providers Microsoft-DotNETCore-SampleProfiler
+║      dotnet-trace collect --process-id " + process.Id + @" --providers Microsoft-DotNETCore-SampleProfiler
 ║      文档：https://learn.microsoft.com/zh-cn/dotnet/core/diagnostics/
 ║
 ║   说明：出现次数越多 = CPU 占用越高" +
@@ -668,8 +666,8 @@ namespace Cysano.NCube.Jobs
         }
 
         /// <summary>
-        /// The result is -1 when the timer queue cannot be reached by reflection, and 0 when the
-        /// timer collection is null or not an ICollection.
+        /// The result is the runtime's public active-timer count when the timer queue cannot be
+        /// reached by reflection, and 0 when the timer collection is null or not an ICollection.
         /// </summary>
         private static int CountTimers()
         {
@@ -697,7 +695,8 @@ namespace Cysano.NCube.Jobs
             }
             catch { }
 
-            return -1; // 无法获取
+            // Current runtimes have no such private fields; the public count serves there.
+            return (int)Timer.ActiveCount;
         }
 
         private static async Task<long> MeasureThreadPoolDispatchDelayAsync()

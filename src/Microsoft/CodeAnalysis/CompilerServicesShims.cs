@@ -16,9 +16,9 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int a)
+        public RefSafetyRulesAttribute(int version)
         {
-            Version = a;
+            Version = version;
         }
     }
 }

@@ -34,8 +34,8 @@ public sealed class MethodActivityTracker
 
         // The window map is read through the field on every call, so a record that races a
         // snapshot swap may land in the old map just handed out or in the fresh one, never both.
-        var takenCounter = _windowMethodStats.GetOrAdd(methodKey, key => new MethodActivityCounter(key));
-        takenCounter.Record(elapsedMilliseconds, failed, isSlow);
+        var windowCounter = _windowMethodStats.GetOrAdd(methodKey, key => new MethodActivityCounter(key));
+        windowCounter.Record(elapsedMilliseconds, failed, isSlow);
     }
 
     /// <summary>捕获当前快照并重置窗口统计。</summary>
@@ -180,14 +180,14 @@ public static class MethodActivityProbe
     {
         // The scope is disposed after the catch rethrows, so a failed call is still timed and
         // recorded as failed.
-        using var _ = Begin(name, memberName, filePath);
+        using var scope = Begin(name, memberName, filePath);
         try
         {
             action();
         }
         catch
         {
-            _.MarkFailed();
+            scope.MarkFailed();
             throw;
         }
     }
@@ -199,14 +199,14 @@ public static class MethodActivityProbe
         [CallerMemberName] string memberName = "",
         [CallerFilePath] string filePath = "")
     {
-        using var _ = Begin(name, memberName, filePath);
+        using var scope = Begin(name, memberName, filePath);
         try
         {
             return action();
         }
         catch
         {
-            _.MarkFailed();
+            scope.MarkFailed();
             throw;
         }
     }
@@ -218,7 +218,7 @@ public static class MethodActivityProbe
         [CallerMemberName] string memberName = "",
         [CallerFilePath] string filePath = "")
     {
-        using var _ = Begin(name, memberName, filePath);
+        using var scope = Begin(name, memberName, filePath);
         try
         {
             // The scope stays open across the await, so the recorded time covers the whole
@@ -227,7 +227,7 @@ public static class MethodActivityProbe
         }
         catch
         {
-            _.MarkFailed();
+            scope.MarkFailed();
             throw;
         }
     }
@@ -239,14 +239,14 @@ public static class MethodActivityProbe
         [CallerMemberName] string memberName = "",
         [CallerFilePath] string filePath = "")
     {
-        using var _ = Begin(name, memberName, filePath);
+        using var scope = Begin(name, memberName, filePath);
         try
         {
             return await action().ConfigureAwait(false);
         }
         catch
         {
-            _.MarkFailed();
+            scope.MarkFailed();
             throw;
         }
     }

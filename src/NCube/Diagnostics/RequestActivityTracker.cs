@@ -111,8 +111,8 @@ public sealed class RequestActivityTracker
 
         // A stop that races a snapshot swap may be recorded in the window just captured or in the
         // new one.
-        var takenCounter = _windowRouteStats.GetOrAdd(routeKey, key => new RequestRouteCounter(key));
-        takenCounter.Record(elapsedMilliseconds, isFailed, isSlow);
+        var windowCounter = _windowRouteStats.GetOrAdd(routeKey, key => new RequestRouteCounter(key));
+        windowCounter.Record(elapsedMilliseconds, isFailed, isSlow);
     }
 
     /// <summary>捕获当前快照并重置窗口统计。</summary>

@@ -16,20 +16,20 @@ namespace Cysano.NCube.Events
         /// <summary>
         ///     Publish event
         /// </summary>
-        /// <typeparam name="TEvent">Type of enent</typeparam>
+        /// <typeparam name="TEvent">Type of event</typeparam>
         /// <param name="event">Event object</param>
         public virtual async Task PublishAsync<TEvent>(TEvent @event)
         {
             // Materialized once so the ordering and loop below enumerate a fixed set of consumers.
-            var navigations = ObjectContainer.Provider.GetCysanoServices<IConsumer<TEvent>>().ToList();
+            var consumers = ObjectContainer.Provider.GetCysanoServices<IConsumer<TEvent>>().ToList();
 
             // Consumers run one at a time in ascending Sort order; each awaits before the next
             // starts.
-            foreach (var navigation in navigations.OrderBy(e => e.Sort))
+            foreach (var consumer in consumers.OrderBy(e => e.Sort))
             {
                 try
                 {
-                    await navigation.HandleEventAsync(@event).ConfigureAwait(false);
+                    await consumer.HandleEventAsync(@event).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -56,15 +56,15 @@ namespace Cysano.NCube.Events
         public virtual void Publish<TEvent>(TEvent @event)
         {
             // As in PublishAsync, consumers run in ascending Sort order.
-            var navigations = ObjectContainer.Provider.GetCysanoServices<IConsumer<TEvent>>().ToList();
+            var consumers = ObjectContainer.Provider.GetCysanoServices<IConsumer<TEvent>>().ToList();
 
-            foreach (var navigation in navigations.OrderBy(e => e.Sort))
+            foreach (var consumer in consumers.OrderBy(e => e.Sort))
             {
                 try
                 {
                     // Blocks until the consumer finishes; a failure surfaces as
                     // AggregateException, so the logged message is the wrapper's.
-                    navigation.HandleEventAsync(@event).Wait();
+                    consumer.HandleEventAsync(@event).Wait();
                 }
                 catch (Exception ex)
                 {

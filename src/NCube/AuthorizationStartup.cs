@@ -63,10 +63,6 @@ public  class AuthorizationStartup: ICysanoStartup
 
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration, IWebHostEnvironment webHostEnvironment)
     {
-        // Read once here, but the AddJwt callback below reads Config again, so the options reflect
-        // the settings current when that callback runs.
-        var _jwtOptions = Config<DHSetting>.Current.JwtOptions;
-
         // The "jwt" policy is what AuthorizeControllerModelConvention attaches to every controller
         // it is applied to.
         services.AddAuthorization(options =>
@@ -91,8 +87,9 @@ public  class AuthorizationStartup: ICysanoStartup
           .AddCysanoJwtBearer()
           .AddBasic();
          
-        // Each option is copied field by field from JwtOptions; a setting added there must also be
-        // mapped here to take effect.
+        // Each option is copied field by field from JwtOptions when the callback runs, so the options
+        // reflect the settings current then; a setting added there must also be mapped here to take
+        // effect.
         services.AddJwt(options =>
         {
             options.Secret = Config<DHSetting>.Current.JwtOptions.Secret;
@@ -102,8 +99,6 @@ public  class AuthorizationStartup: ICysanoStartup
             options.RefreshExpireMinutes = Config<DHSetting>.Current.JwtOptions.RefreshExpireMinutes;
             options.ThrowEnabled = Config<DHSetting>.Current.JwtOptions.ThrowEnabled;
         });
-
-        return;
     }
 
     public void ConfigureVirtualFileSystem(DHVirtualFileSystemOptions options)

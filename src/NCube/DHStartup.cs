@@ -66,8 +66,7 @@ public  class DHStartup: ICysanoStartup
             {
                 // Matches closed generics whose open definition is IConsumer<>, for example
                 // IConsumer<InstallEvent> but not a non-generic interface.
-                var isMatch = type.IsGenericType && ((Type)criteria).IsAssignableFrom(type.GetGenericTypeDefinition());
-                return isMatch;
+                return type.IsGenericType && ((Type)criteria).IsAssignableFrom(type.GetGenericTypeDefinition());
             }, typeof(IConsumer<>)))
             {
                 // Scoped, so each scope gets a new consumer instance rather than sharing one

@@ -29,14 +29,14 @@ public class LocalCertJobService : CubeJobBase<LocalCertJobArgument>
         if (Runtime.Windows)
         {
             // Waits up to 10000 ms; the exit code is not checked, so the job always reports "OK".
-            var exitCode = NewLife.ProcessHelper.RunNew("dotnet", "dev-certs https --trust", 10000, delegate (String e)
+            NewLife.ProcessHelper.RunNew("dotnet", "dev-certs https --trust", 10000, delegate (String e)
             {
                 XTrace.WriteLine("执行本地开发者证书部署输出内容:" + e);
             });
         }
         else
         {
-            var exitCode = NewLife.ProcessHelper.RunNew("dotnet", "dev-certs https", 10000, delegate (String e)
+            NewLife.ProcessHelper.RunNew("dotnet", "dev-certs https", 10000, delegate (String e)
             {
                 XTrace.WriteLine("执行本地开发者证书部署输出内容:" + e);
             });

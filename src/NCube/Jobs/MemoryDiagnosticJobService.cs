@@ -252,13 +252,9 @@ namespace Cysano.NCube.Jobs
                 var staticFieldCounts = new Dictionary<string, int>();
                 // Only the ten largest static collections are kept. Their key is
                 // "FullTypeName.FieldName", and that key is what matches entries across runs.
-                foreach (var (type, field, len) in suspectLeaks.OrderByDescending(x => x.size).Take(10))
+                foreach (var (type, field, size) in suspectLeaks.OrderByDescending(x => x.size).Take(10))
                 {
-                    var typeName = type;
-                    var fieldName = field;
-                    var size = len;
-                    var key = typeName + "." + fieldName;
-                    staticFieldCounts[key] = size;
+                    staticFieldCounts[type + "." + field] = size;
                 }
 
                 var timers = CountTimers();
@@ -368,23 +364,12 @@ namespace Cysano.NCube.Jobs
 ║      文档：https://learn.microsoft.com/zh-cn/dotnet/core/diagnostics/
 ║
 ║   说明：出现次数越多 = CPU 占用越高" +
-                string.Join("", cpuHotPoints.Select(x =>
-                {
-                    var methodName = x.MethodName;
-                    var samples = x.Samples;
-                    var cpuMs = x.CpuMs;
-                    return $"\n║   [{cpuMs,5:F1}%] {methodName,-60} ({samples,6} 次)";
-                })) +
+                string.Join("", cpuHotPoints.Select(x => $"\n║   [{x.CpuMs,5:F1}%] {x.MethodName,-60} ({x.Samples,6} 次)")) +
                 @"
 ║
 ║ 【CPU 时间统计】(Top 10 耗时方法)
 ║   说明：仅统计有明确执行时间的方法" +
-                string.Join("", timeStats.Select(x =>
-                {
-                    var methodName = x.MethodName;
-                    var cpuMs = x.CpuMs;
-                    return $"\n║   [{cpuMs,8:F2} ms] {methodName}";
-                })) + @"
+                string.Join("", timeStats.Select(x => $"\n║   [{x.CpuMs,8:F2} ms] {x.MethodName}")) + @"
 ║   ⚠ 如果某方法持续出现在热点列表 → 考虑优化该方法
 ║
 ╚══════════════════════════════════════════════════════════════════════════════╝";
